@@ -1,0 +1,14 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Endpoints.Models
+{
+    [Serializable]
+    public class Cpa
+    {
+        [Key]
+        public int id { get; set; }
+        public string codigo { get; set; }
+        public string nombre { get; set; }
+        public DateTime? fechaEliminacion { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Endpoints.Models
+{
+    [Serializable]
+    public class Dieta
+    {
+        [Key]
+        public int id { get; set; }
+        public string nombre { get; set; }
+        public DateTime? fechaEliminacion { get; set; }
+    }
+}

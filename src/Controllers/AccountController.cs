@@ -9,7 +9,6 @@ using Microsoft.IdentityModel.Tokens;
 using System.Text;
 using Endpoints.Classes;
 using Microsoft.AspNetCore.Http;
-using Endpoints.Schema;
 using Fido2NetLib;
 using Microsoft.EntityFrameworkCore;
 

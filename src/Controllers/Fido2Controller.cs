@@ -44,7 +44,7 @@ namespace Endpoints.Controllers
         }
 
         [HttpGet("{username}/credential-options")]
-        public CredentialCreateOptions GetCredentialOptions(
+        public ActionResult<CredentialCreateOptions> GetCredentialOptions(
                 [FromRoute] string username,
                 [FromQuery] string displayName,
                 [FromQuery] AttestationConveyancePreference? attestationType,
@@ -64,11 +64,11 @@ namespace Endpoints.Controllers
 
                 //Busco si el usuario existe
                 Usuario? user =
-                    (_context.mibelor_usuarios.FirstOrDefault(u => u.idExterno.Equals(username)));
+                    (_context.ntrcn_usuarios.FirstOrDefault(u => u.idExterno.Equals(username)));
 
                 if (user is null)
                 {
-                    return new CredentialCreateOptions { Status = "error", ErrorMessage = "Usuario inexistente" };
+                    return Ok(new { status = "error", errorMessage = "Usuario inexistente" });
                 }
 
                 // 1. Get user from DB by username
@@ -98,17 +98,13 @@ namespace Endpoints.Controllers
                 if (residentKey.HasValue)
                     authenticatorSelection.ResidentKey = residentKey.Value;
 
-                var options = _fido2.RequestNewCredential(dbUser, existingKeys, authenticatorSelection, attestationType.GetValueOrDefault(),
-                    new AuthenticationExtensionsClientInputs()
+                var options = _fido2.RequestNewCredential(new RequestNewCredentialParams { User = dbUser, ExcludeCredentials = existingKeys, AuthenticatorSelection = authenticatorSelection, AttestationPreference = attestationType.GetValueOrDefault(),
+                    Extensions = new AuthenticationExtensionsClientInputs()
                     {
                         Extensions = true,
                         UserVerificationMethod = true,
                         CredProps = true,
-                        DevicePubKey = new AuthenticationExtensionsDevicePublicKeyInputs()
-                        {
-                            Attestation = attestationType?.ToString() ?? AttestationConveyancePreference.None.ToString()
-                        }
-                    });
+                    } });
 
                 // 4. Temporarily store options, session/in-memory cache/redis/db
                 _pendingCredentials[retUsername] = options;
@@ -119,7 +115,7 @@ namespace Endpoints.Controllers
             }
             catch (Exception e)
             {
-                return new CredentialCreateOptions { Status = "error", ErrorMessage = FormatException(e) };
+                return Ok(new { status = "error", errorMessage = FormatException(e) });
             }
         }
 
@@ -138,35 +134,30 @@ namespace Endpoints.Controllers
                 // 2. Create callback so that lib can verify credential id is unique to this user
 
                 // 3. Verify and make the credentials
-                var success = await _fido2.MakeNewCredentialAsync(attestationResponse, options, CredentialIdUniqueToUserAsync, cancellationToken: cancellationToken);
-
-                if (success.Status == "error" || success.Result is null)
-                {
-                    return success.ErrorMessage is not null ? success.ErrorMessage : String.Empty;
-                }
+                var success = await _fido2.MakeNewCredentialAsync(new MakeNewCredentialParams { AttestationResponse = attestationResponse, OriginalOptions = options, IsCredentialIdUniqueToUserCallback = CredentialIdUniqueToUserAsync }, cancellationToken: cancellationToken);
 
 
                 // 4. Store the credentials in db
-                Usuario? user = (_context.mibelor_usuarios.FirstOrDefault(u => u.idExterno.Equals(username)));
+                Usuario? user = (_context.ntrcn_usuarios.FirstOrDefault(u => u.idExterno.Equals(username)));
 
                 _context.usuarios_credenciales.Add(
                     new Credencial
                     {
-                        AttestationFormat = success.Result.AttestationFormat,
-                        Id = success.Result.Id,
-                        Descriptor = JsonConvert.SerializeObject(new PublicKeyCredentialDescriptor(PublicKeyCredentialType.PublicKey, success.Result.Id, new AuthenticatorTransport[] { AuthenticatorTransport.Internal })),
-                        DescriptorId = Convert.ToBase64String(success.Result.Id),
-                        PublicKey = success.Result.PublicKey,
+                        AttestationFormat = success.AttestationFormat,
+                        Id = success.Id,
+                        Descriptor = JsonConvert.SerializeObject(new PublicKeyCredentialDescriptor(PublicKeyCredentialType.PublicKey, success.Id, new AuthenticatorTransport[] { AuthenticatorTransport.Internal })),
+                        DescriptorId = Convert.ToBase64String(success.Id),
+                        PublicKey = success.PublicKey,
                         UserHandle = user.id,
-                        SignCount = (int)success.Result.SignCount,
+                        SignCount = (int)success.SignCount,
                         RegDate = DateTime.Now,
-                        AaGuid = success.Result.AaGuid.ToString(),
-                        DevicePublicKeys = JsonConvert.SerializeObject(new List<byte[]>() { success.Result.DevicePublicKey }),
-                        Transports = JsonConvert.SerializeObject(success.Result.Transports),
-                        IsBackupEligible = success.Result.IsBackupEligible,
-                        IsBackedUp = success.Result.IsBackedUp,
-                        AttestationObject = success.Result.AttestationObject,
-                        AttestationClientDataJson = success.Result.AttestationClientDataJson,
+                        AaGuid = success.AaGuid.ToString(),
+                        DevicePublicKeys = JsonConvert.SerializeObject(new List<byte[]>()),
+                        Transports = JsonConvert.SerializeObject(success.Transports),
+                        IsBackupEligible = success.IsBackupEligible,
+                        IsBackedUp = success.IsBackedUp,
+                        AttestationObject = success.AttestationObject,
+                        AttestationClientDataJson = success.AttestationClientDataJson,
 
                         UserId = username,
                         DeviceGuid = deviceGuid
@@ -194,7 +185,7 @@ namespace Endpoints.Controllers
 
         [HttpGet("{username}/assertion-options")]
         [HttpGet("assertion-options")]
-        public AssertionOptions MakeAssertionOptions([FromRoute] string username, [FromQuery] UserVerificationRequirement? userVerification)
+        public ActionResult<AssertionOptions> MakeAssertionOptions([FromRoute] string username, [FromQuery] UserVerificationRequirement? userVerification)
         {
             try
             {
@@ -207,7 +198,7 @@ namespace Endpoints.Controllers
                 {
                     username = username.Trim().ToLower();
                     Usuario? user =
-                        (_context.mibelor_usuarios.FirstOrDefault(u => u.idExterno.Equals(username)));
+                        (_context.ntrcn_usuarios.FirstOrDefault(u => u.idExterno.Equals(username)));
 
 
                     if (user is not null) {
@@ -230,15 +221,14 @@ namespace Endpoints.Controllers
                 {
                     UserVerificationMethod = true,
                     Extensions = true,
-                    DevicePubKey = new AuthenticationExtensionsDevicePublicKeyInputs()
                 };
 
 
-                var options = _fido2.GetAssertionOptions(
-                    existingKeys,
-                    userVerification.GetValueOrDefault(UserVerificationRequirement.Discouraged),
-                    exts
-                );
+                var options = _fido2.GetAssertionOptions(new GetAssertionOptionsParams {
+                    AllowedCredentials = existingKeys,
+                    UserVerification = userVerification.GetValueOrDefault(UserVerificationRequirement.Discouraged),
+                    Extensions = exts
+                });
                 _pendingAssertions[new string(options.Challenge.Select(b => (char)b).ToArray())] = options;
 
                 //3. Respond with client with a challenge and other values.
@@ -246,7 +236,7 @@ namespace Endpoints.Controllers
             }
             catch (Exception e)
             {
-                return new AssertionOptions { Status = "error", ErrorMessage = FormatException(e) };
+                return Ok(new { status = "error", errorMessage = FormatException(e) });
             }
         }
 
@@ -285,10 +275,10 @@ namespace Endpoints.Controllers
                 _pendingAssertions.Remove(challengeAsString);
 
                 // 4.
-                string crId = Convert.ToBase64String(clientResponse.Id);
+                string crId = Convert.ToBase64String(clientResponse.RawId);
                 Credencial? creds = (_context.usuarios_credenciales.FirstOrDefault(c => c.DescriptorId.Equals(crId)));
 
-                Usuario? userDB = (_context.mibelor_usuarios.FirstOrDefault(u => u.id.Equals(creds.UserHandle)));
+                Usuario? userDB = (_context.ntrcn_usuarios.FirstOrDefault(u => u.id.Equals(creds.UserHandle)));
 
                 if (!string.IsNullOrEmpty(pushNotificationDeserializada.notificationPush))
                 {
@@ -309,34 +299,19 @@ namespace Endpoints.Controllers
                 List<byte[]> dpk = Newtonsoft.Json.JsonConvert.DeserializeObject<List<byte[]>>(creds.DevicePublicKeys);
 
                 // 5 POST Make the assertion
-                var res = await _fido2.MakeAssertionAsync(
-                    clientResponse,
-                    options,
-                    creds.PublicKey,
-                    dpk,
-                    (uint)creds.SignCount,
-                    UserHandleOwnerOfCredentialIdAsync,
+                var res = await _fido2.MakeAssertionAsync(new MakeAssertionParams {
+                    AssertionResponse = clientResponse,
+                    OriginalOptions = options,
+                    StoredPublicKey = creds.PublicKey,
+                    StoredSignatureCounter = (uint)creds.SignCount,
+                    IsUserHandleOwnerOfCredentialIdCallback = UserHandleOwnerOfCredentialIdAsync },
                     cancellationToken: cancellationToken);
 
                 // 6.
-                if (res.Status == "ok")
-                {
-                    creds.SignCount = creds.SignCount  + 1;
+                creds.SignCount = creds.SignCount  + 1;
+                _context.Entry(creds).State = EntityState.Modified;
 
-                    if (res.DevicePublicKey != null)
-                    {
-                        dpk.Add(res.DevicePublicKey);
-                        creds.DevicePublicKeys = JsonConvert.SerializeObject(dpk);
-                    }
-
-                    _context.Entry(creds).State = EntityState.Modified;
-
-                    _context.SaveChanges();
-                }
-                else
-                {
-                    return Unauthorized(new { error = "Error: " + res.ErrorMessage });
-                }
+                _context.SaveChanges();
 
                 var loginKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_configuration["JWT:Secret"]));
 
@@ -368,6 +343,10 @@ namespace Endpoints.Controllers
 
                 return Ok(new { token = tokenString, expira = token.ValidTo, ok = true });
             }
+            catch (Fido2VerificationException e)
+            {
+                return Unauthorized(new { error = "Error: " + FormatException(e) });
+            }
             catch (Exception e)
             {
                 Console.WriteLine("ORQUESTA: assertion-login ERROR");
@@ -397,43 +376,32 @@ namespace Endpoints.Controllers
                 }
                 _pendingAssertions.Remove(challengeAsString);
 
-                string crId = Convert.ToBase64String(clientResponse.Id);
+                string crId = Convert.ToBase64String(clientResponse.RawId);
                 Credencial? creds = (_context.usuarios_credenciales.FirstOrDefault(c => c.DescriptorId.Equals(crId)));
-                Usuario? userDB = (_context.mibelor_usuarios.FirstOrDefault(u => u.id.Equals(creds.UserHandle)));
+                Usuario? userDB = (_context.ntrcn_usuarios.FirstOrDefault(u => u.id.Equals(creds.UserHandle)));
 
                 List<byte[]> dpk = Newtonsoft.Json.JsonConvert.DeserializeObject<List<byte[]>>(creds.DevicePublicKeys);
 
                 // 5 POST Make the assertion
-                var res = await _fido2.MakeAssertionAsync(
-                    clientResponse,
-                    options,
-                    creds.PublicKey,
-                    dpk,
-                    (uint)creds.SignCount,
-                    UserHandleOwnerOfCredentialIdAsync,
+                var res = await _fido2.MakeAssertionAsync(new MakeAssertionParams {
+                    AssertionResponse = clientResponse,
+                    OriginalOptions = options,
+                    StoredPublicKey = creds.PublicKey,
+                    StoredSignatureCounter = (uint)creds.SignCount,
+                    IsUserHandleOwnerOfCredentialIdCallback = UserHandleOwnerOfCredentialIdAsync },
                     cancellationToken: cancellationToken);
 
                 // 6.
-                if (res.Status == "ok")
-                {
-                    creds.SignCount = creds.SignCount + 1;
+                creds.SignCount = creds.SignCount + 1;
+                _context.Entry(creds).State = EntityState.Modified;
 
-                    if (res.DevicePublicKey != null)
-                    {
-                        dpk.Add(res.DevicePublicKey);
-                        creds.DevicePublicKeys = JsonConvert.SerializeObject(dpk);
-                    }
-
-                    _context.Entry(creds).State = EntityState.Modified;
-
-                    _context.SaveChanges();
-                }
-                else
-                {
-                    return Unauthorized(new { error = "Error: " + res.ErrorMessage });
-                }
+                _context.SaveChanges();
 
                 return Ok(new { ok = true });
+            }
+            catch (Fido2VerificationException e)
+            {
+                return Unauthorized(new { error = "Error: " + FormatException(e) });
             }
             catch (Exception e)
             {

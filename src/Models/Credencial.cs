@@ -1,4 +1,3 @@
-using Endpoints.Schema;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 

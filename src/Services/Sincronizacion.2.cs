@@ -140,9 +140,9 @@ namespace Endpoints.Services {
                                         // could be null is a discharged unit, and that case never
                                         // reaches this block.
                                         if(ConvertToUtf8(pacJson.unidad?.ToString().Trim().ToUpper() ?? "") != "DESCARGA HOSPITALARIA"){
-                                            this.procesarAlergias(dbContext,paciente);
-                                            this.procesarEtiquetas(dbContext,paciente);
-                                            this.procesarDietas(dbContext,paciente);
+                                            procesarAlergias(dbContext,paciente);
+                                            procesarEtiquetas(dbContext,paciente);
+                                            procesarDietas(dbContext,paciente);
                                         }
                                     }
                                     catch(Exception){

@@ -11,22 +11,9 @@ namespace Endpoints.Services
     public partial class Sincronizacion : IHostedService, IDisposable
     {
         #region Properties
-        private Timer _timer;
         private DBContext _context;
         #endregion
         #region Methods
-
-        public Sincronizacion(DBContext context)
-        {
-            _context = context;
-        }
-
-        public Task StartAsync(CancellationToken cancellationToken)
-        {
-
-            _timer = new Timer(doWork, null, 0, hours(24));//cada 24 horas                                                                                                           
-            return Task.CompletedTask;
-        }
 
         private void doWork(object state)
         {
@@ -42,17 +29,6 @@ namespace Endpoints.Services
         static int hours(int hs)
         {
             return hs * minutes(60);
-        }
-
-        public Task StopAsync(CancellationToken cancellationToken)
-        {
-            _timer?.Change(Timeout.Infinite, 0);
-            return Task.CompletedTask;
-        }
-
-        public void Dispose()
-        {
-            _timer?.Dispose();
         }
         #endregion
     }

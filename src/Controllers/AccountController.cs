@@ -75,7 +75,7 @@ namespace Endpoints.Controllers
 
                 // limpiamos variables de express (termina con sessionId en el cacheToken)
                 System.Net.Http.HttpRequestMessage request = KrakenD.NewRequest("resetservervariables/" + user.idExterno);
-                var response = await KrakenD.SendKrakenD(this, request);
+                var response = await KrakenD.SendKrakenD(this, request, false);
                 Console.WriteLine("ORQUESTA: Limpiando variables en login " + user.idExterno);
                 return Ok(new
                 {

@@ -39,6 +39,8 @@ case "${1:-}" in
     dotnet build stubs >/dev/null
     dotnet run --no-build --project stubs -- --urls http://127.0.0.1:5081 &
     trap 'kill $! 2>/dev/null' EXIT
+    export Sincronizacion__InternacionHost=http://127.0.0.1:5081 Sincronizacion__AlergiasHost=http://127.0.0.1:5081 \
+           Sincronizacion__OrdenesMedicasHost=http://127.0.0.1:5081
     dotnet run --project src -- --urls http://127.0.0.1:5080 ;;
   *)
     echo "usage: ./run.sh build | test | start" >&2; exit 2 ;;

@@ -38,7 +38,7 @@ namespace Endpoints.Services {
                 using (var client = new HttpClient())
                 {
                     try{
-                        string url = "https://api.hospital.example/InterfazInternacion/api/Paciente/ObtenerInternaciones";
+                        string url = Startup.Configuration["Sincronizacion:InternacionHost"] + "/InterfazInternacion/api/Paciente/ObtenerInternaciones";
                         url+="?apiKey=YOUR_API_KEY";
                         // Limits each pass to 30 seconds of waiting on the API, so the running
                         // flag cannot stay set for long because of a stalled request.

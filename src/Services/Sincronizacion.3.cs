@@ -22,7 +22,7 @@ namespace Endpoints.Services
             {
                 try
                 {
-                    var url = "https://api.ordenesmedicas.example/InterfazOrdenMedica/api/OrdenesMedicas/Obtener";
+                    var url = Startup.Configuration["Sincronizacion:OrdenesMedicasHost"] + "/InterfazOrdenMedica/api/OrdenesMedicas/Obtener";
 
                     // The order type, the empty encounter and the fixed date range are sent as
                     // they stand, so orders outside this window are never seen.

@@ -23,7 +23,7 @@ namespace Endpoints.Services
             {
                 try
                 {
-                    var requestAlergias = new HttpRequestMessage(HttpMethod.Get, "https://api.clinica.example/InterfazInternacion/api/Paciente/GetAlergias/CLIENT_ID_PLACEHOLDER/" + pActual.episodio);
+                    var requestAlergias = new HttpRequestMessage(HttpMethod.Get, Startup.Configuration["Sincronizacion:AlergiasHost"] + "/InterfazInternacion/api/Paciente/GetAlergias/CLIENT_ID_PLACEHOLDER/" + pActual.episodio);
                     requestAlergias.Headers.Add("Accept", "application/json");
                     client.Timeout = TimeSpan.FromSeconds(30);
 

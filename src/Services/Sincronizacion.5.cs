@@ -15,7 +15,7 @@ namespace Endpoints.Services
             using (var httpClient = new HttpClient())
             {
                 try {
-                    String url = "https://api.hospital.example/InterfazInternacion/api/Paciente/GetEtiquetas/API_KEY_PLACEHOLDER/";
+                    String url = Startup.Configuration["Sincronizacion:InternacionHost"] + "/InterfazInternacion/api/Paciente/GetEtiquetas/API_KEY_PLACEHOLDER/";
                     url += pActual.episodio;
                     httpClient.Timeout = TimeSpan.FromSeconds(30);
 

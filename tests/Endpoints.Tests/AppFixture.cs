@@ -48,6 +48,9 @@ namespace Endpoints.Tests
                         ?? "Server=127.0.0.1;Database=nutricion_test;User=endpoints;Password=endpoints",
                     ["KrakenD:Host"] = StandIn + "/",
                     ["HIS:Host"] = StandIn + "/",
+                    ["Sincronizacion:InternacionHost"] = StandIn,
+                    ["Sincronizacion:AlergiasHost"] = StandIn,
+                    ["Sincronizacion:OrdenesMedicasHost"] = StandIn,
                 })));
             Client = Factory.CreateClient();
         }

@@ -13,7 +13,11 @@ mariadb_up() {
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null
   fi
-  mariadb -e "SELECT 1" >/dev/null 2>&1 || service mariadb start >/dev/null
+  if ! mariadb -e "SELECT 1" >/dev/null 2>&1; then
+    rm -f /run/mysqld/mysqld.pid  # a killed server's pid file (its pid may live on as a zombie) stops the start
+    service mariadb start >/dev/null 2>&1 || true
+    for _ in $(seq 60); do mariadb -e "SELECT 1" >/dev/null 2>&1 && break; sleep 1; done
+  fi
   for host in localhost 127.0.0.1; do
     mariadb -e "CREATE USER IF NOT EXISTS 'endpoints'@'$host' IDENTIFIED BY 'endpoints';
                 GRANT ALL ON \`nutricion%\`.* TO 'endpoints'@'$host';"

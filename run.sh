@@ -9,7 +9,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 mariadb_up() {
-  if ! command -v mariadbd >/dev/null 2>&1; then
+  if [ ! -x /usr/sbin/mariadbd ]; then
     apt-get update -qq
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null
   fi

@@ -16,7 +16,7 @@ CREATE TABLE IF NOT EXISTS ntrcn_usuarios (
   unidad VARCHAR(100),
   pushNotificationID VARCHAR(500),
   activo INT NOT NULL DEFAULT 1,
-  token VARCHAR(200),
+  token VARCHAR(200) COLLATE utf8mb4_bin,
   fechaCreacion DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
   fechaModificacion DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
   fechaEliminacion DATETIME,

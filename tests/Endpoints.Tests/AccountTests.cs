@@ -49,6 +49,10 @@ namespace Endpoints.Tests
             var wrong = await Login("ana.mal", "otra");
             Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
             Assert.Equal("Usuario o contraseña incorrectos", await wrong.Content.ReadAsStringAsync());
+
+            var otherCase = await Login("ana.mal", "CLAVE");
+            Assert.Equal(HttpStatusCode.Unauthorized, otherCase.StatusCode);
+            Assert.Equal("Usuario o contraseña incorrectos", await otherCase.Content.ReadAsStringAsync());
         }
 
         [Fact]

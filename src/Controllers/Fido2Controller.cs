@@ -3,6 +3,7 @@ using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Endpoints.Classes;
 using Endpoints.Models;
 using Fido2NetLib;
@@ -32,6 +33,14 @@ namespace Endpoints.Controllers
         private static string FormatException(Exception e)
         {
             return $"{e.Message}{(e.InnerException?.Message ?? string.Empty)}";
+        }
+
+        private static JsonNode WithStatusOk<T>(T options)
+        {
+            var node = JsonSerializer.SerializeToNode(options, JsonSerializerOptions.Web);
+            node["status"] = "ok";
+            node["errorMessage"] = "";
+            return node;
         }
 
         public Fido2Controller(IFido2 fido2, IConfiguration configuration, IHttpContextAccessor httpContextAccessor, DBContext context)
@@ -111,7 +120,7 @@ namespace Endpoints.Controllers
 
                 // 5. return options to client
                 
-                return options;
+                return Ok(WithStatusOk(options));
             }
             catch (Exception e)
             {
@@ -232,7 +241,7 @@ namespace Endpoints.Controllers
                 _pendingAssertions[new string(options.Challenge.Select(b => (char)b).ToArray())] = options;
 
                 //3. Respond with client with a challenge and other values.
-                return options;
+                return Ok(WithStatusOk(options));
             }
             catch (Exception e)
             {

@@ -37,6 +37,7 @@ namespace Endpoints.Tests
             Assert.NotEmpty(stored.PublicKey);
 
             var again = await key.Get("/api/Fido2/fido.reg/credential-options");
+            Assert.Equal("ok", again.GetProperty("status").GetString());
             Assert.Equal(System.Buffers.Text.Base64Url.EncodeToString(key.CredentialId), again.GetProperty("excludeCredentials")[0].GetProperty("id").GetString());
             var otherDevice = await new DeviceKey(_app.Client, "dev-otro").Get("/api/Fido2/fido.reg/credential-options");
             Assert.Equal(0, otherDevice.GetProperty("excludeCredentials").GetArrayLength());
@@ -59,6 +60,7 @@ namespace Endpoints.Tests
         {
             var key = await Registered("fido.login");
             var options = await key.Get("/api/Fido2/fido.login/assertion-options");
+            Assert.Equal("ok", options.GetProperty("status").GetString());
             Assert.Equal(1, options.GetProperty("allowCredentials").GetArrayLength());
             var assertion = (Dictionary<string, object>)key.Assertion(options, "fido.login");
             assertion["notificationPush"] = "push-fido";

@@ -57,15 +57,16 @@ namespace Endpoints.Services {
                                 foreach(var det in obj.data){
                                     string json = JsonConvert.SerializeObject(det,Formatting.Indented);
                                     dynamic pacJson = det;
-                                    string admision = pacJson.pacPacNumero.ToString().Trim();
-                                    
-                                    // The admission number is matched against episodio, so each
-                                    // admission maps to at most one patient row found this way.
-                                    Paciente paciente = dbContext.ntrcn_pacientes.FirstOrDefault(p => p.episodio.Equals(admision));
 
                                     // Each patient has its own try, so one malformed record is
                                     // logged and skipped while the rest of the batch continues.
                                     try{
+                                        string admision = pacJson.pacPacNumero.ToString().Trim();
+                                        
+                                        // The admission number is matched against episodio, so each
+                                        // admission maps to at most one patient row found this way.
+                                        Paciente paciente = dbContext.ntrcn_pacientes.FirstOrDefault(p => p.episodio.Equals(admision));
+
                                         // Strips literal backslash-x-hex escapes that remain in
                                         // the text, so "Dolor\x41 agudo" becomes "Dolor agudo".
                                         // The same cleaned value is used for both the comparison
@@ -147,8 +148,10 @@ namespace Endpoints.Services {
                                     }
                                     catch(Exception){
                                         // The record is logged as serialized JSON so the failing
-                                        // input can be inspected.
+                                        // input can be inspected. What it left unsaved in the
+                                        // context is dropped, so later saves don't fail with it.
                                         Console.WriteLine($"Error-JSON: {json}");
+                                        dbContext.ChangeTracker.Clear();
                                     }
                                 }
 

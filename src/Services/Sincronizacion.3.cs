@@ -24,15 +24,15 @@ namespace Endpoints.Services
                 {
                     var url = Startup.Configuration["Sincronizacion:OrdenesMedicasHost"] + "/InterfazOrdenMedica/api/OrdenesMedicas/Obtener";
 
-                    // The order type, the empty encounter and the fixed date range are sent as
-                    // they stand, so orders outside this window are never seen.
+                    // The order type, the empty encounter and the range from 2023 up to now are
+                    // sent as they stand, so orders outside this window are never seen.
                     var payload = new
                     {
                         episodio = pActual.episodio,
                         tipoOrden = "N",
                         encuentro = "",
                         fechaDesde = "2023-01-01T00:00:00Z",
-                        fechaHasta = "2024-12-31T00:00:00Z"
+                        fechaHasta = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")
                     };
 
                     var jsonPayload = Newtonsoft.Json.JsonConvert.SerializeObject(payload);
@@ -274,6 +274,7 @@ namespace Endpoints.Services
                 catch (Exception ex)
                 {
                     Console.WriteLine("Exception: " + ex.Message);
+                    dbContext.ChangeTracker.Clear();
                 }
             }
         }

@@ -107,6 +107,7 @@ namespace Endpoints.Services
                 } catch (Exception ex)
                 {
                     Console.WriteLine("Error sincro alerg: " + ex.Message);
+                    dbContext.ChangeTracker.Clear();
                 }
             }
         }

@@ -99,6 +99,7 @@ namespace Endpoints.Services
                     }
                 } catch(Exception ex) {
                     Console.WriteLine ( "Error en sincro etq: " + ex.Message );
+                    dbContext.ChangeTracker.Clear();
                 }
             }
          

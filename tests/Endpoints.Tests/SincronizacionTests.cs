@@ -101,6 +101,27 @@ namespace Endpoints.Tests
         }
 
         [Fact]
+        public async Task A_malformed_or_unsavable_record_is_skipped_and_the_pass_goes_on()
+        {
+            Edit(d =>
+            {
+                var sinNumero = Admission("0", "Guardia");
+                sinNumero.Remove("pacPacNumero");
+                var camaLarga = Admission("200004", "Guardia");
+                camaLarga["cama"] = new string('9', 60);
+                d["internaciones"].AsArray().Add(sinNumero);
+                d["internaciones"].AsArray().Add(camaLarga);
+                d["internaciones"].AsArray().Add(Admission("200005", "Guardia"));
+                d["alergias"]["200005"] = new JsonObject { ["AL91"] = new string('x', 250) };
+                d["etiquetas"]["200005"] = new JsonObject { ["ET91"] = "Dieta blanda" };
+            });
+            await Pass();
+
+            Assert.Null(Patient("200004"));
+            Assert.Equal("Dieta blanda", Assert.Single(Novedades(Patient("200005"), 4)).valorActual);
+        }
+
+        [Fact]
         public async Task A_renamed_allergy_or_label_is_renamed_not_duplicated()
         {
             Edit(d =>
@@ -138,12 +159,12 @@ namespace Endpoints.Tests
             var patient = Patient("200003");
             Assert.Equal(1, _app.Db(db => db.ntrcn_pacientes_dietas.Single(d => d.idPaciente == patient.id)).idDieta);
 
-            Edit(d => d["ordenes"]["200003"].AsArray().Add(Order("OM-32", "2024-05-02T12:00:00", "90003")));
+            Edit(d => d["ordenes"]["200003"].AsArray().Add(Order("OM-32", "2026-05-02T12:00:00", "90003")));
             await Pass();
             var changed = _app.Db(db => db.ntrcn_pacientes_dietas.Single(d => d.idPaciente == patient.id));
             Assert.Equal((3, "OM-32"), (changed.idDieta.Value, changed.numeroOrdenMedica));
 
-            Edit(d => d["ordenes"]["200003"].AsArray().Add(Order("OM-33", "2024-05-03T12:00:00", "99999")));
+            Edit(d => d["ordenes"]["200003"].AsArray().Add(Order("OM-33", "2026-05-03T12:00:00", "99999")));
             await Pass();
             Assert.False(_app.Db(db => db.ntrcn_pacientes_dietas.Any(d => d.idPaciente == patient.id)));
 

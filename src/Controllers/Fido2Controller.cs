@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.ComponentModel.DataAnnotations;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
@@ -27,8 +28,8 @@ namespace Endpoints.Controllers
         private readonly IHttpContextAccessor _httpContextAccessor;
         private readonly IConfiguration _configuration;
         private DBContext _context;
-        private static readonly Dictionary<string, CredentialCreateOptions> _pendingCredentials = new Dictionary<string, CredentialCreateOptions>();
-        private static readonly Dictionary<string, AssertionOptions> _pendingAssertions = new Dictionary<string, AssertionOptions>();
+        private static readonly ConcurrentDictionary<string, CredentialCreateOptions> _pendingCredentials = new ConcurrentDictionary<string, CredentialCreateOptions>();
+        private static readonly ConcurrentDictionary<string, AssertionOptions> _pendingAssertions = new ConcurrentDictionary<string, AssertionOptions>();
 
         private static string FormatException(Exception e)
         {
@@ -175,7 +176,7 @@ namespace Endpoints.Controllers
 
                 _context.SaveChanges();
 
-                _pendingCredentials.Remove(username);
+                _pendingCredentials.TryRemove(username, out _);
 
                 // 5. return OK to client
                 
@@ -281,13 +282,24 @@ namespace Endpoints.Controllers
                 {
                     return BadRequest(new { error = "Error: Challenge not found, please get a new one via GET /{username?}/assertion-options" });
                 }
-                _pendingAssertions.Remove(challengeAsString);
+                _pendingAssertions.TryRemove(challengeAsString, out _);
 
                 // 4.
                 string crId = Convert.ToBase64String(clientResponse.RawId);
                 Credencial? creds = (_context.usuarios_credenciales.FirstOrDefault(c => c.DescriptorId.Equals(crId)));
 
                 Usuario? userDB = (_context.ntrcn_usuarios.FirstOrDefault(u => u.id.Equals(creds.UserHandle)));
+
+                List<byte[]> dpk = Newtonsoft.Json.JsonConvert.DeserializeObject<List<byte[]>>(creds.DevicePublicKeys);
+
+                // 5 POST Make the assertion
+                var res = await _fido2.MakeAssertionAsync(new MakeAssertionParams {
+                    AssertionResponse = clientResponse,
+                    OriginalOptions = options,
+                    StoredPublicKey = creds.PublicKey,
+                    StoredSignatureCounter = (uint)creds.SignCount,
+                    IsUserHandleOwnerOfCredentialIdCallback = UserHandleOwnerOfCredentialIdAsync },
+                    cancellationToken: cancellationToken);
 
                 if (!string.IsNullOrEmpty(pushNotificationDeserializada.notificationPush))
                 {
@@ -303,21 +315,8 @@ namespace Endpoints.Controllers
 
                 _context.SaveChanges();
 
-
-
-                List<byte[]> dpk = Newtonsoft.Json.JsonConvert.DeserializeObject<List<byte[]>>(creds.DevicePublicKeys);
-
-                // 5 POST Make the assertion
-                var res = await _fido2.MakeAssertionAsync(new MakeAssertionParams {
-                    AssertionResponse = clientResponse,
-                    OriginalOptions = options,
-                    StoredPublicKey = creds.PublicKey,
-                    StoredSignatureCounter = (uint)creds.SignCount,
-                    IsUserHandleOwnerOfCredentialIdCallback = UserHandleOwnerOfCredentialIdAsync },
-                    cancellationToken: cancellationToken);
-
                 // 6.
-                creds.SignCount = creds.SignCount  + 1;
+                creds.SignCount = (int)res.SignCount;
                 _context.Entry(creds).State = EntityState.Modified;
 
                 _context.SaveChanges();
@@ -383,7 +382,7 @@ namespace Endpoints.Controllers
                 {
                     return BadRequest(new { error = "Error: Challenge not found, please get a new one via GET /{username?}/assertion-options" });
                 }
-                _pendingAssertions.Remove(challengeAsString);
+                _pendingAssertions.TryRemove(challengeAsString, out _);
 
                 string crId = Convert.ToBase64String(clientResponse.RawId);
                 Credencial? creds = (_context.usuarios_credenciales.FirstOrDefault(c => c.DescriptorId.Equals(crId)));
@@ -401,7 +400,7 @@ namespace Endpoints.Controllers
                     cancellationToken: cancellationToken);
 
                 // 6.
-                creds.SignCount = creds.SignCount + 1;
+                creds.SignCount = (int)res.SignCount;
                 _context.Entry(creds).State = EntityState.Modified;
 
                 _context.SaveChanges();

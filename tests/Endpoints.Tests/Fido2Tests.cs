@@ -92,10 +92,12 @@ namespace Endpoints.Tests
             var good = await key.Send(HttpMethod.Post, "/api/Fido2/assertion-login", key.Assertion(options, "fido.anon"));
             Assert.Equal(HttpStatusCode.OK, good.StatusCode);
 
-            var bad = await key.Send(HttpMethod.Post, "/api/Fido2/assertion-login",
-                key.Assertion(await key.Get("/api/Fido2/assertion-options"), "fido.anon", tampered: true));
+            var tampered = (Dictionary<string, object>)key.Assertion(await key.Get("/api/Fido2/assertion-options"), "fido.anon", tampered: true);
+            tampered["notificationPush"] = "push-malo";
+            var bad = await key.Send(HttpMethod.Post, "/api/Fido2/assertion-login", tampered);
             Assert.Equal(HttpStatusCode.Unauthorized, bad.StatusCode);
             Assert.StartsWith("Error: ", (await bad.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+            Assert.Null(_app.Db(db => db.ntrcn_usuarios.Single(u => u.idExterno == "fido.anon")).pushNotificationID);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using Endpoints.Models;
+using Newtonsoft.Json;
 using System.Security.Cryptography;
 
 namespace Endpoints.Classes
@@ -8,8 +9,8 @@ namespace Endpoints.Classes
         public static string GetBodyAuth(Endpoints.Models.Login model) { 
         
             string body = @$"{{
-                        ""user"": ""{model.usuario}"",
-                        ""pass"": ""{model.password}""
+                        ""user"": {JsonConvert.ToString(model.usuario)},
+                        ""pass"": {JsonConvert.ToString(model.password)}
                       }}";
             return body;
         }

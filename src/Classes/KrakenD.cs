@@ -34,17 +34,17 @@ namespace Endpoints.Classes
 
         public async static Task<string> Send(HttpRequestMessage requestMessage)
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
             client.Timeout = new TimeSpan(0, 0, 120);
-            var response = await client.SendAsync(requestMessage);
+            using var response = await client.SendAsync(requestMessage);
             return await response.Content.ReadAsStringAsync();
         }
 
         public async static Task<string> Send(HttpRequestMessage requestMessage, ControllerBase controller)
         {
-            var client = new HttpClient();
+            using var client = new HttpClient();
             client.Timeout = new TimeSpan(0, 0, 120);
-            var response = await client.SendAsync(requestMessage);
+            using var response = await client.SendAsync(requestMessage);
             if (!response.IsSuccessStatusCode)
             {
                 controller.StatusCode(Convert.ToInt32(response.StatusCode));
@@ -163,7 +163,7 @@ namespace Endpoints.Classes
             base64EncodedData = base64EncodedData.Replace('-', '+');
             base64EncodedData = base64EncodedData.Replace('_', '/');
 
-            base64EncodedData = base64EncodedData.Replace('=', '/');
+            base64EncodedData = base64EncodedData.PadRight((base64EncodedData.Length + 3) / 4 * 4, '=');
             base64EncodedData = base64EncodedData.Replace(':', '/');
 
             var base64EncodedBytes = System.Convert.FromBase64String(base64EncodedData);

@@ -44,16 +44,16 @@ namespace Endpoints.Classes
 
         public async static Task<string> Send(HttpRequestMessage requestMessage, int timeout)
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             client.Timeout = TimeSpan.FromMilliseconds(timeout);
-            var response = await client.SendAsync(requestMessage);
+            using var response = await client.SendAsync(requestMessage);
             var res = await response.Content.ReadAsStringAsync();
             return res;
         }
 
         public static Task<string> SendSync(HttpRequestMessage requestMessage,  int timeout)
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             if (timeout > 0)
             {
                 client.Timeout = new TimeSpan(0, 0, 0, 0, timeout);
@@ -67,9 +67,9 @@ namespace Endpoints.Classes
 
         public async static Task<string> Send(HttpRequestMessage requestMessage, ControllerBase controller)
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             client.Timeout = new TimeSpan(0, 0, 30);
-            var response = await client.SendAsync(requestMessage);
+            using var response = await client.SendAsync(requestMessage);
             if (!response.IsSuccessStatusCode){
                 controller.StatusCode(Convert.ToInt32(response.StatusCode));
                 controller.HttpContext.Response.StatusCode = Convert.ToInt32(response.StatusCode);

@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Endpoints.Classes;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -95,6 +97,20 @@ namespace Endpoints.Tests
             var jwt = location.Substring(30, location.LastIndexOf('&') - 30);
             Assert.Equal(target.id.ToString(), Claim(jwt, "id"));
             Assert.Contains($"resetservervariables/loggedUser-{target.id} Claims: {{\"id\":{caller.id}}}", _app.StandInLog());
+        }
+
+        [Fact]
+        public void HIS_login_body_and_KrakenD_claims_keep_quotes_and_padding()
+        {
+            var body = JsonDocument.Parse(HISCalls.GetBodyAuth(new Models.Login { usuario = "o\"brien", password = "a\\b\"" })).RootElement;
+            Assert.Equal(("o\"brien", "a\\b\""), (body.GetProperty("user").GetString(), body.GetProperty("pass").GetString()));
+
+            foreach (var payload in new[] { "eyJpZCI6MX0", "eyJpZCI6MX0=" })
+            {
+                var request = new HttpRequestMessage();
+                KrakenD.AddHeaders(request, new HeaderDictionary { ["Authorization"] = $"Bearer h.{payload}.s" });
+                Assert.Equal("{\"id\":1}", request.Headers.GetValues("Claims").Single());
+            }
         }
     }
 }

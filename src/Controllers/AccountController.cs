@@ -2,6 +2,7 @@ using Endpoints.Services;
 using System.Net.Http;
 using System;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Authorization;
 using Endpoints.Models;
 using System.Security.Claims;
 using System.IdentityModel.Tokens.Jwt;
@@ -37,7 +38,7 @@ namespace Endpoints.Controllers
                 string deviceGuid = _httpContextAccessor.HttpContext?.Request.Headers["Device-Guid"].ToString();
                 Usuario user = null;
                 bool existe = false;
-                if (model.password == "")
+                if (string.IsNullOrEmpty(model.password))
                 {
                     return Unauthorized("Por favor, ingresá una contraseña");
                 }
@@ -87,11 +88,13 @@ namespace Endpoints.Controllers
             }
             catch (Exception ex)
             {
+                Console.WriteLine("LOGIN ERROR " + errorReturn + ": " + ex.Message);
                 return Unauthorized("Ha ocurrido un error durante el ingreso: " + errorReturn);
             }
         }
 
         [HttpGet()]
+        [Authorize]
         [Route("RedirectOrquesta")]
         public async Task<IActionResult> RedirectOrquesta(string url)
         {
@@ -132,6 +135,10 @@ namespace Endpoints.Controllers
                 return BadRequest();
             }
             Usuario user = _context.ntrcn_usuarios.FirstOrDefault(u => u.id.Equals(idUsuario));
+            if (user == null)
+            {
+                return BadRequest();
+            }
 
             var authSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(_configuration["JWT:Secret"]));
             DateTime? expiration = DateTime.Now.AddHours(48);

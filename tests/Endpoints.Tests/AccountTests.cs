@@ -55,6 +55,11 @@ namespace Endpoints.Tests
             var otherCase = await Login("ana.mal", "CLAVE");
             Assert.Equal(HttpStatusCode.Unauthorized, otherCase.StatusCode);
             Assert.Equal("Usuario o contraseña incorrectos", await otherCase.Content.ReadAsStringAsync());
+
+            _app.AddUser("ana.sinclave", null);
+            var missing = await _app.Client.PostAsJsonAsync("/api/Account/Login", new { usuario = "ana.sinclave", terminos = "S" });
+            Assert.Equal(HttpStatusCode.Unauthorized, missing.StatusCode);
+            Assert.Equal("Por favor, ingresá una contraseña", await missing.Content.ReadAsStringAsync());
         }
 
         [Fact]
@@ -87,6 +92,10 @@ namespace Endpoints.Tests
             var url = Uri.EscapeDataString($"https://orquesta.test/app?jwt={{_jwt}}&id={target.id}");
             var request = new HttpRequestMessage(HttpMethod.Get, "/api/Account/RedirectOrquesta?url=" + url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", login.GetProperty("token").GetString());
+
+            var anonymous = await client.GetAsync("/api/Account/RedirectOrquesta?url=" + url);
+            Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+            Assert.Null(anonymous.Headers.Location);
 
             var response = await client.SendAsync(request);
 

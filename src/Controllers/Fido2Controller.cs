@@ -329,11 +329,11 @@ namespace Endpoints.Controllers
 
                 var tokenClaims = getTokenClaims(userDB);
 
-                var creds_ = new SigningCredentials(loginKey, SecurityAlgorithms.HmacSha256);
+                var signingCredentials = new SigningCredentials(loginKey, SecurityAlgorithms.HmacSha256);
 
                 var token = new JwtSecurityToken(
                         claims: tokenClaims,
-                        signingCredentials: creds_,
+                        signingCredentials: signingCredentials,
                         expires: expires
                     );
 

@@ -23,20 +23,20 @@ namespace Endpoints.Services
                     request.Headers.Add("Accept", "application/json");
 
                     var response = httpClient.Send(request);
-                    var data_x = "";
+                    var contentEtiquetas = "";
                     if (response.IsSuccessStatusCode)
                     {
-                        data_x = response.Content.ReadAsStringAsync().Result;
-                        if (data_x != null) {
-                            dynamic JSONX = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(data_x);
+                        contentEtiquetas = response.Content.ReadAsStringAsync().Result;
+                        if (contentEtiquetas != null) {
+                            dynamic respEtiquetas = Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(contentEtiquetas);
                             // Only a response whose result field equals 0 is processed. Any other
                             // value is skipped without a message.
-                            if ( JSONX != null && (JSONX.result == 0) ) {
+                            if ( respEtiquetas != null && (respEtiquetas.result == 0) ) {
                                 // Each property of the data object is one label. The property name
                                 // is the code and the property value is the display name.
-                                foreach(var am in JSONX.data) {
-                                    string codigoEtiqueta = ((dynamic)am).Name.Trim();
-                                    string nombreEtiqueta = ((dynamic)am).Value.ToString().Trim();
+                                foreach(var etiqueta in respEtiquetas.data) {
+                                    string codigoEtiqueta = ((dynamic)etiqueta).Name.Trim();
+                                    string nombreEtiqueta = ((dynamic)etiqueta).Value.ToString().Trim();
                                     
                                     Etiqueta etiquetaActual = dbContext.ntrcn_etiquetas.FirstOrDefault(e => e.codigo.Equals(codigoEtiqueta));
 

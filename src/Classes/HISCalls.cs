@@ -8,11 +8,10 @@ namespace Endpoints.Classes
     {
         public static string GetBodyAuth(Endpoints.Models.Login model) { 
         
-            string body = @$"{{
+            return @$"{{
                         ""user"": {JsonConvert.ToString(model.usuario)},
                         ""pass"": {JsonConvert.ToString(model.password)}
                       }}";
-            return body;
         }
 
 

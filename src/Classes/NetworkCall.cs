@@ -47,8 +47,7 @@ namespace Endpoints.Classes
             using HttpClient client = new HttpClient();
             client.Timeout = TimeSpan.FromMilliseconds(timeout);
             using var response = await client.SendAsync(requestMessage);
-            var res = await response.Content.ReadAsStringAsync();
-            return res;
+            return await response.Content.ReadAsStringAsync();
         }
 
         public static Task<string> SendSync(HttpRequestMessage requestMessage,  int timeout)

@@ -51,9 +51,7 @@ namespace Endpoints.Classes
                 var request = NetworkCall.NewRequestInternal(HttpMethod.Post, url, json);
                 var response = await NetworkCall.SendSync(request, 0);
 
-                dynamic celulares = JsonConvert.DeserializeObject<ExpandoObject>(response, new ExpandoObjectConverter());
-
-                return celulares;
+                return JsonConvert.DeserializeObject<ExpandoObject>(response, new ExpandoObjectConverter());
             }
             catch (Exception e)
             {

@@ -76,7 +76,7 @@ namespace Endpoints.Controllers
 
                 // limpiamos variables de express (termina con sessionId en el cacheToken)
                 System.Net.Http.HttpRequestMessage request = KrakenD.NewRequest("resetservervariables/" + user.idExterno);
-                var response = await KrakenD.SendKrakenD(this, request, false);
+                await KrakenD.SendKrakenD(this, request, false);
                 Console.WriteLine("ORQUESTA: Limpiando variables en login " + user.idExterno);
                 return Ok(new
                 {
@@ -117,7 +117,7 @@ namespace Endpoints.Controllers
             }
 
             System.Net.Http.HttpRequestMessage request = KrakenD.NewRequest("resetservervariables/" + cacheToken);
-            var response = await KrakenD.SendKrakenD(this, request);
+            await KrakenD.SendKrakenD(this, request);
             Console.WriteLine("ORQUESTA: Redireccionado " + cacheToken);
             return Redirect(url);
         }
@@ -128,7 +128,7 @@ namespace Endpoints.Controllers
             int idUsuario = 0;
             try
             {
-                idUsuario = Convert.ToInt32(User.Claims.FirstOrDefault(x => x.Type == "http://schemas.microsoft.com/ws/2008/06/identity/claims/userdata").Value);
+                idUsuario = Convert.ToInt32(User.Claims.FirstOrDefault(x => x.Type == ClaimTypes.UserData).Value);
             }
             catch (Exception ex)
             {
@@ -147,7 +147,7 @@ namespace Endpoints.Controllers
             var token = new JwtSecurityToken(expires: expiration, claims: authClaims, signingCredentials: signingCredentials);
             // limpiamos variables de express (termina con sessionId en el cacheToken)
             System.Net.Http.HttpRequestMessage request = KrakenD.NewRequest("resetservervariables/" + user.idExterno);
-            var response = await KrakenD.SendKrakenD(this, request);
+            await KrakenD.SendKrakenD(this, request);
 
             Console.WriteLine("ORQUESTA: Relogin " + user.idExterno);
             return Ok(new

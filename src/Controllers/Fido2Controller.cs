@@ -70,7 +70,6 @@ namespace Endpoints.Controllers
                 var deviceGuid =  ctx?.Request.Headers["Device-Guid"].ToString();
 
                 username = username.Trim().ToLower();
-                string retUsername = username;
 
                 //Busco si el usuario existe
                 Usuario? user =
@@ -117,7 +116,7 @@ namespace Endpoints.Controllers
                     } });
 
                 // 4. Temporarily store options, session/in-memory cache/redis/db
-                _pendingCredentials[retUsername] = options;
+                _pendingCredentials[username] = options;
 
                 // 5. return options to client
                 
@@ -172,7 +171,7 @@ namespace Endpoints.Controllers
                         UserId = username,
                         DeviceGuid = deviceGuid
                     }
-                ); ;
+                );
 
                 _context.SaveChanges();
 
@@ -284,7 +283,6 @@ namespace Endpoints.Controllers
                 }
                 _pendingAssertions.TryRemove(challengeAsString, out _);
 
-                // 4.
                 string crId = Convert.ToBase64String(clientResponse.RawId);
                 Credencial? creds = (_context.usuarios_credenciales.FirstOrDefault(c => c.DescriptorId.Equals(crId)));
 
@@ -315,7 +313,6 @@ namespace Endpoints.Controllers
 
                 _context.SaveChanges();
 
-                // 6.
                 creds.SignCount = (int)res.SignCount;
                 _context.Entry(creds).State = EntityState.Modified;
 
@@ -339,13 +336,10 @@ namespace Endpoints.Controllers
 
                 var tokenString = new JwtSecurityTokenHandler().WriteToken(token);
 
-                DateTime exp = token.ValidTo;
-
                 //Notificamos a Orquesta
 
                 var req = Endpoints.Classes.KrakenD.NewRequest("resetservervariables/" + userDB.idExterno);
-                var orquestaRes = await Endpoints.Classes.KrakenD.SendKrakenD(this, req, false);
-                var errorOrquesta = orquestaRes;
+                await Endpoints.Classes.KrakenD.SendKrakenD(this, req, false);
 
                 Console.WriteLine("ORQUESTA: assertion-login " + userDB.idExterno);
 
@@ -399,7 +393,6 @@ namespace Endpoints.Controllers
                     IsUserHandleOwnerOfCredentialIdCallback = UserHandleOwnerOfCredentialIdAsync },
                     cancellationToken: cancellationToken);
 
-                // 6.
                 creds.SignCount = (int)res.SignCount;
                 _context.Entry(creds).State = EntityState.Modified;
 
@@ -426,7 +419,7 @@ namespace Endpoints.Controllers
         {
             string cacheToken = $"loggedUser-{user.id.ToString()}";
             return new List<Claim>() {
-                new Claim("jti", Guid.NewGuid().ToString()),
+                new Claim(JwtRegisteredClaimNames.Jti, Guid.NewGuid().ToString()),
                 new Claim(ClaimTypes.UserData, user.id.ToString()),
 
 

@@ -9,7 +9,7 @@ namespace Endpoints.Services
 {
     /// <summary>
     /// Hosted service que mantiene la sincronización entre la IS y la BBDD del sistema de trazabilidad a partir de los datos de alergias recogidos en el interface de internación
-    /// /// </summary>
+    /// </summary>
     public partial class Sincronizacion : IHostedService, IDisposable
     {
         /// <summary>
@@ -46,7 +46,7 @@ namespace Endpoints.Services
                                 // property name and the display name as the value.
                                 foreach (var al in respAlergias.data)
                                 {
-                                    string codigoAlergia = ((String)al.Name).Trim();
+                                    string codigoAlergia = al.Name.Trim();
                                     string nombreAlergia = al.Value.ToString().Trim();
 
                                     // Entries are matched by the trimmed code only. A catalogue

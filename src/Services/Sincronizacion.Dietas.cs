@@ -188,7 +188,7 @@ namespace Endpoints.Services
                                                     valorAnterior = dietaActual.nombre,
                                                     fecha = dataResult.fechaIndicacion,
                                                     idUsuario = null,
-                                                    leida = (byte)0
+                                                    leida = 0
                                                 };
 
                                                 dbContext.Entry(novedadPd).State = EntityState.Added;
@@ -199,7 +199,7 @@ namespace Endpoints.Services
                                         }
                                         else
                                         {
-                                            PacienteDieta pacienteDietaNew = new PacienteDieta()
+                                            pacienteDietaActual = new PacienteDieta()
                                             {
                                                 idPaciente = pActual.id,
                                                 idDieta = dietaCpaReversa.idDieta,
@@ -207,8 +207,6 @@ namespace Endpoints.Services
                                                 numeroOrdenMedica = dataResult.numeroOrden,
                                                 observacion = observacion
                                             };
-
-                                            pacienteDietaActual = pacienteDietaNew;
 
                                             dbContext.Entry(pacienteDietaActual).State = EntityState.Added;
                                             dbContext.ntrcn_pacientes_dietas.Add(pacienteDietaActual);
@@ -226,7 +224,7 @@ namespace Endpoints.Services
                                                 valorAnterior = "SIN DIETA",
                                                 fecha = dataResult.fechaIndicacion,
                                                 idUsuario = null,
-                                                leida = (byte)0
+                                                leida = 0
                                             };
 
                                             dbContext.Entry(novedadPd).State = EntityState.Added;
@@ -247,7 +245,7 @@ namespace Endpoints.Services
                                             valorAnterior = dietaActual.nombre,
                                             fecha = dataResult.fechaIndicacion,
                                             idUsuario = null,
-                                            leida = (byte)0
+                                            leida = 0
                                         };
 
                                         // The notice is saved before the row is deleted. If the

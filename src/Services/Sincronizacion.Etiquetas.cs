@@ -35,8 +35,8 @@ namespace Endpoints.Services
                                 // Each property of the data object is one label. The property name
                                 // is the code and the property value is the display name.
                                 foreach(var etiqueta in respEtiquetas.data) {
-                                    string codigoEtiqueta = ((dynamic)etiqueta).Name.Trim();
-                                    string nombreEtiqueta = ((dynamic)etiqueta).Value.ToString().Trim();
+                                    string codigoEtiqueta = etiqueta.Name.Trim();
+                                    string nombreEtiqueta = etiqueta.Value.ToString().Trim();
                                     
                                     Etiqueta etiquetaActual = dbContext.ntrcn_etiquetas.FirstOrDefault(e => e.codigo.Equals(codigoEtiqueta));
 

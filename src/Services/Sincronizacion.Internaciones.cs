@@ -54,9 +54,8 @@ namespace Endpoints.Services {
                             // Records are processed only when the payload has a result of 0. Any
                             // other value skips the whole batch without an error.
                             if(obj!=null && obj.result==0){
-                                foreach(var det in obj.data){
-                                    string json = JsonConvert.SerializeObject(det,Formatting.Indented);
-                                    dynamic pacJson = det;
+                                foreach(var pacJson in obj.data){
+                                    string json = JsonConvert.SerializeObject(pacJson,Formatting.Indented);
 
                                     // Each patient has its own try, so one malformed record is
                                     // logged and skipped while the rest of the batch continues.
@@ -108,7 +107,9 @@ namespace Endpoints.Services {
                                             // Admissions that arrive already discharged never
                                             // create a new patient.
                                             if(ConvertToUtf8(pacJson.unidad?.ToString().Trim().ToUpper() ?? "") != "DESCARGA HOSPITALARIA"){
-                                                var data = new Paciente
+                                                // Reassigning this variable lets the child
+                                                // processing below use the newly created patient.
+                                                paciente = new Paciente
                                                 {
                                                     nombre = ConvertToUtf8($"{pacJson.apellido?.ToString().Trim() ?? ""}, {pacJson.nombre?.ToString().Trim() ?? ""}"),
                                                     episodio=admision,
@@ -125,9 +126,6 @@ namespace Endpoints.Services {
                                                     obsGeneral = "",
                                                     ayuno = 0
                                                 };
-                                                // Reassigning this variable lets the child
-                                                // processing below use the newly created patient.
-                                                paciente=data;    
                                                 dbContext.ntrcn_pacientes.Add(paciente);
                                                 dbContext.SaveChanges();
                                                 // Reload refreshes the entity from the database, so
